@@ -370,7 +370,7 @@ namespace PortalHeimSG1
         // and drains away once it shuts.
         private void UpdateWater()
         {
-            bool onlyIfVertical = PortalHeimSG1Plugin.Interior.Value == InteriorStyle.Vertical && WaterSurface.Usable;
+            bool onlyIfVertical = PortalHeimSG1Plugin.Interior.Value == InteriorMode.Water && WaterSurface.Usable;
             if (onlyIfVertical != _swirlHidden)
             {
                 _swirlHidden = onlyIfVertical;

@@ -157,7 +157,7 @@ internal static class GateBuilder
         // The water disc gets added only if the Water option wants one; building it eagerly
         // would litter every Off-mode gate with a disc nobody uses.
         MeshRenderer? water = null;
-        if (PortalHeimSG1Plugin.Interior.Value == Interiors.Water && WaterSurface.Material != null)
+        if (PortalHeimSG1Plugin.Interior.Value == InteriorMode.Water && WaterSurface.Material != null)
         {
             var waterObj = Add(holder, "Water", _waterDisc!, WaterSurface.Material);
             waterObj.transform.localPosition = new Vector3(0f, 0f, 0f);
@@ -183,7 +183,7 @@ internal static class GateBuilder
                 var wings = AddHatch(holder, heavy ? _heavyOuterMaterial! : _outerMaterial!);
                 gateRing.LidLeft = wings[0];
                 gateRing.LidRight = wings[1];
-                gateRing.LidSign = PortalHeimSG1Plugin.HatchStyle.Value == HatchStyles.Concertina ? +1f : -1f;
+                gateRing.LidSign = PortalHeimSG1Plugin.HatchStyle.Value == HatchStyles.CellarDoors ? +1f : -1f;
             }
             catch (Exception e)
             {
@@ -459,7 +459,7 @@ internal static class GateBuilder
 
             step = "stone materials";
             // The portal's own model material as template, when the shading mode wants it.
-            var template = PortalHeimSG1Plugin.Shading.Value == Shadings.Plain && portal.m_model != null
+            var template = PortalHeimSG1Plugin.Shading.Value == ShadingMode.PortalShader && portal.m_model != null
                 ? portal.m_model.sharedMaterial
                 : null;
             _outerMaterial = StoneMaterial(template, outerTex, "SG1OuterStone");

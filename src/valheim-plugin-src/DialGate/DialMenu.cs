@@ -318,7 +318,7 @@ namespace PortalHeimSG1
                         _selected = GateClient.Key(gate.Id);
                 if (_selected.Length == 0)
                     foreach (GateInfo gate in shown)
-                        if (gate.State == GateState.Free) { _selected = GateClient.Key(gate.Id); break; }
+                        if (gate.State == GateState.Idle) { _selected = GateClient.Key(gate.Id); break; }
             }
 
             if (self.State == GateState.Linked)

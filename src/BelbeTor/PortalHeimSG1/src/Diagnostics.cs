@@ -27,10 +27,10 @@ internal static class Diagnostics
     {
         int total = Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None).Length;
         int gates = Object.FindObjectsByType<GateRing>(FindObjectsSortMode.None).Length;
-        string tunnel = PortalHeimSG1Plugin.Interior.Value != PortalHeimSG1Plugin.InteriorMode.Water ? "water off"
+        string tunnel = PortalHeimSG1Plugin.Interior.Value != InteriorMode.Water ? "water off"
             : WaterSurface.Failed ? "water FAILED"
             : WaterSurface.Ready ? "water ready" : "water loading";
-        string travel = PortalHeimSG1Plugin.Travel.Value == PortalHeimSG1Plugin.TravelMode.Tunnel
+        string travel = PortalHeimSG1Plugin.Travel.Value == TravelMode.Tunnel
             ? ", tunnel " + TunnelSurface.Status : "";
         string summary = $"PortalHeim SG1 {ModVersion}: {gates} of {total} portals are gates, {tunnel}, {GateSounds.Summary}{travel}";
         if (Failures > 0) summary += " | ERROR: " + LastError;
