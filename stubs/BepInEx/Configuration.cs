@@ -13,17 +13,15 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        readonly BepInPlugin _owner;
         readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
         /// <summary>Values read from the file that no Bind has asked for yet: kept, and written back.</summary>
         readonly List<Unbound> _unbound = new List<Unbound>();
 
         class Unbound { public string Section, Key, Text; }
 
-        public ConfigFile(string path, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string path, bool saveOnInit)
         {
             ConfigFilePath = path;
-            _owner = ownerMetadata;
             if (System.IO.File.Exists(path)) Read();
             else if (saveOnInit) Save();
         }
@@ -35,13 +33,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (!ConfigText.CanConvert(typeof(T)))
-                throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
-            var bound = _entries.Find(e => e.Section == section && e.Key == key);
-            if (bound != null)
-                return bound as ConfigEntry<T> ?? throw new InvalidOperationException(
-                    $"[{section}] {key} is already bound as {bound.SettingType.Name}.");
-
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? new ConfigDescription(""));
             int at = _unbound.FindIndex(u => u.Section == section && u.Key == key);
             if (at >= 0)
@@ -78,11 +69,6 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var sb = new StringBuilder();
-            if (_owner != null)
-            {
-                sb.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
-                sb.AppendLine($"## Plugin GUID: {_owner.GUID}").AppendLine();
-            }
             foreach (string section in _entries.Select(e => e.Section).Concat(_unbound.Select(u => u.Section)).Distinct())
             {
                 sb.AppendLine($"[{section}]").AppendLine();
@@ -124,8 +110,6 @@ namespace BepInEx.Configuration
         public string Key { get; }
         public Type SettingType { get; }
         public ConfigDescription Description { get; }
-        /// <summary>The value as an object; setting it acts as setting Value.</summary>
-        public abstract object BoxedValue { get; set; }
 
         internal abstract string ValueText { get; }
         internal abstract string DefaultText { get; }
@@ -160,8 +144,6 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
 
         T Clamp(T value) =>
             Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
@@ -201,8 +183,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (maxValue.CompareTo(minValue) < 0)
-                throw new ArgumentException($"The range's maximum {maxValue} is below its minimum {minValue}.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -263,10 +243,6 @@ namespace BepInEx.Configuration
     {
         static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
-        internal static bool CanConvert(Type t) =>
-            t == typeof(bool) || t == typeof(int) || t == typeof(float) || t == typeof(string) || t.IsEnum
-            || t == typeof(Color) || t == typeof(Vector2) || t == typeof(KeyboardShortcut);
-
         internal static string ToText(object value)
         {
             switch (value)
@@ -275,7 +251,6 @@ namespace BepInEx.Configuration
                 case bool b: return b ? "true" : "false";
                 case int i: return i.ToString(Invariant);
                 case float f: return f.ToString(Invariant);
-                case string s: return s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
                 case Enum e: return e.ToString();
                 case Color c: return $"{Byte(c.r):X2}{Byte(c.g):X2}{Byte(c.b):X2}{Byte(c.a):X2}";
                 case Vector2 v: return $"{{\"x\":{Json(v.x)},\"y\":{Json(v.y)}}}";
@@ -289,7 +264,6 @@ namespace BepInEx.Configuration
             if (t == typeof(bool)) return bool.Parse(text);
             if (t == typeof(int)) return int.Parse(text, NumberStyles.Integer, Invariant);
             if (t == typeof(float)) return float.Parse(text, NumberStyles.Float, Invariant);
-            if (t == typeof(string)) return Unescape(text);
             if (t.IsEnum) return Enum.Parse(t, text, true);
             if (t == typeof(Color)) return ParseColor(text);
             if (t == typeof(Vector2)) return new Vector2(JsonField(text, "x"), JsonField(text, "y"));
@@ -321,18 +295,6 @@ namespace BepInEx.Configuration
             var m = Regex.Match(text, "\"" + name + "\"\\s*:\\s*([^,}\\s]+)");
             if (!m.Success) throw new FormatException($"'{text}' has no \"{name}\".");
             return float.Parse(m.Groups[1].Value, NumberStyles.Float, Invariant);
-        }
-
-        static string Unescape(string s)
-        {
-            var sb = new StringBuilder();
-            for (int i = 0; i < s.Length; i++)
-            {
-                if (s[i] != '\\' || i + 1 == s.Length) { sb.Append(s[i]); continue; }
-                char c = s[++i];
-                sb.Append(c == 'n' ? '\n' : c == 'r' ? '\r' : c == 't' ? '\t' : c);
-            }
-            return sb.ToString();
         }
     }
 }

@@ -22,7 +22,7 @@ namespace BepInEx
             var metadata = (BepInPlugin)GetType().GetCustomAttributes(typeof(BepInPlugin), true).First();
             Info = new PluginInfo { Metadata = metadata, Location = Bootstrap.Chainloader.Loading ?? GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
         }
     }
 }
