@@ -19,8 +19,9 @@ namespace PortalHeimSG1.Tests
                 Assert.True(host.Logged("Water ready (24 frames)."));
                 Assert.True(host.Logged("7 gate sound(s) ready"));
                 Assert.True(File.Exists(Path.Combine(folder, "BepInEx", "config", "PortalHeim_SG1", "sounds", "README.txt")));
-                for (int i = 0; i < 300 && !host.Logged("Tunnel ready (36 frames)."); i++) { System.Threading.Thread.Sleep(50); host.Run(0.1f); }
-                Assert.True(host.Logged("Tunnel ready (36 frames)."));
+                // The tunnel frames are made once per process: an earlier game may have logged them ready.
+                for (int i = 0; i < 300 && !host.Logged("Tunnel ready (36 frames).") && !TunnelSurface.Ready; i++) { System.Threading.Thread.Sleep(50); host.Run(0.1f); }
+                Assert.True(host.Logged("Tunnel ready (36 frames).") || TunnelSurface.Ready);
             }
 
             string text = File.ReadAllText(Game.ConfigFile(folder));
