@@ -508,11 +508,11 @@ namespace StandIn
             Doomed.Clear();
         }
 
-        /// <summary>Back to time zero with nothing alive, for the next run in the same process.</summary>
+        /// <summary>Nothing alive and no keys down, for the next run in the same process. Time runs on, as
+        /// Unity's does within one process (a plug-in's statics keep times from the run before).</summary>
         public static void Reset()
         {
             DestroyAll();
-            Time.time = 0f;
             Time.frameCount = 0;
             Input.Held.Clear();
             Input.PressedThisFrame.Clear();
