@@ -76,6 +76,7 @@ namespace PortalHeimSG1
     }
 
     [HarmonyPatch(typeof(TeleportWorld), nameof(TeleportWorld.GetHoverText))]
+    [HarmonyPriority(Priority.Low)]
     internal static class StorageHoverPatch
     {
         private static void Postfix(TeleportWorld __instance, ref string __result)
