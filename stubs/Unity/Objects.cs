@@ -508,11 +508,10 @@ namespace StandIn
             Doomed.Clear();
         }
 
-        /// <summary>Back to time zero with nothing alive, for the next run in the same process.</summary>
+        /// <summary>Nothing alive, for the next run in the same process; time runs on, as Unity's does in one process.</summary>
         public static void Reset()
         {
             DestroyAll();
-            Time.time = 0f;
             Time.frameCount = 0;
             Input.Held.Clear();
             Input.PressedThisFrame.Clear();

@@ -263,6 +263,8 @@ public class Vagon : MonoBehaviour
     public Transform m_attachPoint;
     public Vector3 m_attachOffset = new Vector3(0f, 0.8f, 0f);
     public GameObject m_attachedObject;
+    /// <summary>How far the puller may get from the attach point before the cart comes loose.</summary>
+    public float m_detachDistance = 2f;
 
     private void Awake()
     {
@@ -283,11 +285,16 @@ public class Vagon : MonoBehaviour
 
     public void Detach() => m_attachedObject = null;
 
-    // A pulled cart trails behind whoever pulls it.
+    // A pulled cart trails behind whoever pulls it, and comes loose when the puller is suddenly far off.
     private void LateUpdate()
     {
         if (m_attachedObject == null) return;
         Transform puller = m_attachedObject.transform;
+        if (m_attachPoint != null && Vector3.Distance(m_attachPoint.position, puller.position) > m_detachDistance)
+        {
+            Detach();
+            return;
+        }
         transform.position = puller.position - puller.forward * 2.5f;
         transform.rotation = puller.rotation;
     }
