@@ -337,7 +337,7 @@ namespace PortalHeimSG1
         public static void SendHello()
         {
             if (ZRoutedRpc.instance == null) return;
-            GateClient.HelloSentAt = Time.time;
+            if (GateClient.HelloSentAt < 0f) GateClient.HelloSentAt = Time.time;
             ZRoutedRpc.instance.InvokeRoutedRPC(Hello, ModVersion);
         }
 
