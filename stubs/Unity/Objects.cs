@@ -508,11 +508,11 @@ namespace StandIn
             Doomed.Clear();
         }
 
-        /// <summary>Back to time zero with nothing alive, for the next run in the same process.</summary>
+        /// <summary>Nothing alive, for the next run in the same process. Time runs on, as a game's clock does
+        /// from one world to the next (the plug-in keeps times in statics).</summary>
         public static void Reset()
         {
             DestroyAll();
-            Time.time = 0f;
             Time.frameCount = 0;
             Input.Held.Clear();
             Input.PressedThisFrame.Clear();
