@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Used = 12 }
 
     public class Event
     {
@@ -16,6 +16,7 @@ namespace UnityEngine
         public EventType type { get; set; } = EventType.Repaint;
         public KeyCode keyCode { get; set; }
         public Vector2 mousePosition { get; set; }
+        public Vector2 delta { get; set; }
         public void Use() => type = EventType.Used;
     }
 
@@ -79,10 +80,17 @@ namespace UnityEngine
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {
             ImGui.Add(ImGui.Kind.Window, text);
+            ImGui.Dragged = Vector2.zero;
             func?.Invoke(id);
-            return clientRect;
+            return new Rect(clientRect.x + ImGui.Dragged.x, clientRect.y + ImGui.Dragged.y, clientRect.width, clientRect.height);
         }
-        public static void DragWindow() { }
+        /// <summary>A mouse drag over the window being drawn moves it by the drag's delta.</summary>
+        public static void DragWindow()
+        {
+            if (Event.current.type != EventType.MouseDrag) return;
+            ImGui.Dragged = Event.current.delta;
+            Event.current.Use();
+        }
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void SetNextControlName(string name) { }
@@ -163,6 +171,9 @@ namespace UnityEngine
         /// <summary>The next pass's Event.current is a KeyDown with this key (a later Send* replaces it).</summary>
         public static void SendKey(KeyCode key) => _eventQ = new Event { type = EventType.KeyDown, keyCode = key };
         public static void SendMouseUp() => _eventQ = new Event { type = EventType.MouseUp };
+        /// <summary>The next pass's Event.current drags the mouse by <paramref name="delta"/> (a window that calls DragWindow moves).</summary>
+        public static void SendDrag(Vector2 delta) => _eventQ = new Event { type = EventType.MouseDrag, delta = delta };
+        internal static Vector2 Dragged;
 
         public static void BeginPass(Event e)
         {
