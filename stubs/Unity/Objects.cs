@@ -41,7 +41,6 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object obj, float t = 0f) => StandIn.Engine.Destroy(obj, t);
-        public static void DestroyImmediate(Object obj) => StandIn.Engine.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object =>
@@ -137,16 +136,6 @@ namespace UnityEngine
             found.AddRange(go.Components.Where(c => !c.Destroyed).OfType<T>());
             foreach (Transform child in go.transform.Children.ToArray()) Collect(child.gameObject, includeInactive, found);
         }
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T found = t.gameObject.GetComponent<T>();
-                if (found != null) return found;
-            }
-            return default;
-        }
     }
 
     public class Component : Object
@@ -154,14 +143,12 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -179,8 +166,6 @@ namespace UnityEngine
                 if (Awoken && gameObject.activeInHierarchy) StandIn.Engine.Send(this, value ? "OnEnable" : "OnDisable");
             }
         }
-
-        public bool isActiveAndEnabled => _enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -194,9 +179,6 @@ namespace UnityEngine
             coroutine.Step();            // runs up to its first yield at once
             return coroutine;
         }
-
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in Routines) c.Done = true; }
     }
 
     public class YieldInstruction { }
@@ -262,7 +244,6 @@ namespace UnityEngine
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
-        public Transform root => _parent == null ? this : _parent.root;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -296,11 +277,7 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Vector3 TransformPoint(Vector3 point)
         {
@@ -362,7 +339,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 }
 
@@ -401,7 +377,6 @@ namespace StandIn
             Time.deltaTime = seconds;
             Time.unscaledDeltaTime = seconds;
             Time.time += seconds;
-            Time.frameCount++;
 
             var behaviours = Live().OfType<MonoBehaviour>().ToList();
             foreach (MonoBehaviour b in behaviours)
@@ -513,7 +488,6 @@ namespace StandIn
         public static void Reset()
         {
             DestroyAll();
-            Time.frameCount = 0;
             Input.Held.Clear();
             Input.PressedThisFrame.Clear();
         }

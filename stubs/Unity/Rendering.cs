@@ -59,7 +59,6 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => _values[property] = value;
         public Color GetColor(string property) => _values.TryGetValue(property, out object v) ? (Color)v : Color.white;
         public void SetFloat(string property, float value) => _values[property] = value;
-        public float GetFloat(string property) => _values.TryGetValue(property, out object v) ? (float)v : 0f;
         public void SetTexture(string property, Texture value) => _values[property] = value;
         public Texture GetTexture(string property) => _values.TryGetValue(property, out object v) ? v as Texture : null;
     }
@@ -115,15 +114,6 @@ namespace UnityEngine
             _rgba[i + 3] = (byte)Mathf.RoundToInt(Mathf.Clamp01(color.a) * 255f);
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            int i = (y * width + x) * 4;
-            return new Color(_rgba[i] / 255f, _rgba[i + 1] / 255f, _rgba[i + 2] / 255f, _rgba[i + 3] / 255f);
-        }
-
-        /// <summary>The pixels as RGBA bytes (for a caller that wants to look at them).</summary>
-        public byte[] RawPixels() => (byte[])_rgba.Clone();
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;
@@ -147,7 +137,6 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get; set; } = new int[0];
-        public int vertexCount => vertices.Length;
 
         public void SetVertices(List<Vector3> list) => vertices = list.ToArray();
         public void SetNormals(List<Vector3> list) => normals = list.ToArray();
@@ -173,13 +162,11 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public Material sharedMaterial { get; set; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
     public class TrailRenderer : Renderer { }
     public class LineRenderer : Renderer { }
@@ -187,7 +174,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class LODGroup : Component
@@ -207,10 +193,7 @@ namespace UnityEngine
         public bool convex { get; set; }
     }
 
-    public class BoxCollider : Collider
-    {
-        public Vector3 size { get; set; } = Vector3.one;
-    }
+    public class BoxCollider : Collider { }
 
     public class Rigidbody : Component
     {

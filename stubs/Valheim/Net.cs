@@ -28,7 +28,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
@@ -57,7 +56,6 @@ public class ZDO
     private readonly Dictionary<int, string> _strings = new Dictionary<int, string>();
     private readonly Dictionary<int, int> _ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> _longs = new Dictionary<int, long>();
-    private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
     private readonly Dictionary<int, byte[]> _bytes = new Dictionary<int, byte[]>();
     private readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> _connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
     private Vector3 _position;
@@ -75,14 +73,12 @@ public class ZDO
     public string GetString(int key, string defaultValue = "") => _strings.TryGetValue(key, out string v) ? v : defaultValue;
     public int GetInt(int key, int defaultValue = 0) => _ints.TryGetValue(key, out int v) ? v : defaultValue;
     public long GetLong(int key, long defaultValue = 0L) => _longs.TryGetValue(key, out long v) ? v : defaultValue;
-    public float GetFloat(int key, float defaultValue = 0f) => _floats.TryGetValue(key, out float v) ? v : defaultValue;
     public bool GetBool(int key, bool defaultValue = false) => _ints.TryGetValue(key, out int v) ? v != 0 : defaultValue;
     public byte[] GetByteArray(int key, byte[] defaultValue = null) => _bytes.TryGetValue(key, out byte[] v) ? v : defaultValue;
 
     public void Set(int key, string value) { _strings[key] = value; DataRevision++; }
     public void Set(int key, int value, bool okForNotOwner = false) { _ints[key] = value; DataRevision++; }
     public void Set(int key, long value) { _longs[key] = value; DataRevision++; }
-    public void Set(int key, float value) { _floats[key] = value; DataRevision++; }
     public void Set(int key, bool value) { _ints[key] = value ? 1 : 0; DataRevision++; }
     public void Set(int key, byte[] value) { _bytes[key] = value; DataRevision++; }
 
@@ -97,7 +93,6 @@ public class ZDO
     public long GetOwner() => _owner;
     public void SetOwner(long uid) => _owner = uid;
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => _owner != 0L;
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) =>
         _connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
@@ -139,8 +134,6 @@ public class ZDOMan
     {
         if (zdo != null) _objects.Remove(zdo.m_uid);
     }
-
-    public IEnumerable<ZDO> GetAllZDOs() => _objects.Values.ToList();
 
     /// <summary>Every ZDO whose prefab is a portal (a prefab with a TeleportWorld).</summary>
     public List<ZDO> GetPortalList()
@@ -288,25 +281,14 @@ public class ZPackage
 
     public byte[] GetArray() => _stream.ToArray();
     public int Size() => (int)_stream.Length;
-    public void SetPos(int pos) => _stream.Position = pos;
 
     public void Write(int value) => _writer.Write(value);
-    public void Write(long value) => _writer.Write(value);
-    public void Write(float value) => _writer.Write(value);
-    public void Write(bool value) => _writer.Write(value);
     public void Write(string value) => _writer.Write(value ?? "");
-    public void Write(byte[] value) { _writer.Write(value.Length); _writer.Write(value); }
     public void Write(ZDOID id) { _writer.Write(id.UserID); _writer.Write(id.ID); }
     public void Write(Vector3 v) { _writer.Write(v.x); _writer.Write(v.y); _writer.Write(v.z); }
-    public void Write(Quaternion q) { _writer.Write(q.x); _writer.Write(q.y); _writer.Write(q.z); _writer.Write(q.w); }
 
     public int ReadInt() => _reader.ReadInt32();
-    public long ReadLong() => _reader.ReadInt64();
-    public float ReadSingle() => _reader.ReadSingle();
-    public bool ReadBool() => _reader.ReadBoolean();
     public string ReadString() => _reader.ReadString();
-    public byte[] ReadByteArray() => _reader.ReadBytes(_reader.ReadInt32());
     public ZDOID ReadZDOID() => new ZDOID(_reader.ReadInt64(), _reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
 }

@@ -110,7 +110,7 @@ namespace StandIn
         {
             GameObject go = Piece(Under(name), token, cost);
             go.layer = 10;
-            go.AddComponent<BoxCollider>().size = new Vector3(3f, 3.5f, 0.6f);
+            go.AddComponent<BoxCollider>();
             go.AddComponent<LODGroup>();
             TeleportWorld portal = go.AddComponent<TeleportWorld>();
             GameObject frame = Child(go, "New", Vector3.zero);

@@ -34,9 +34,6 @@ public class ZNetScene : MonoBehaviour
     internal void AddInstance(ZNetView view) => m_instances[view.m_zdo] = view;
     internal void RemoveInstance(ZNetView view) { if (view.m_zdo != null) m_instances.Remove(view.m_zdo); }
 
-    /// <summary>The object that carries this ZDO, if it is loaded.</summary>
-    public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view.gameObject : null;
-
     /// <summary>Removes an object from the world: its ZDO too.</summary>
     public void Destroy(GameObject go)
     {
@@ -100,7 +97,6 @@ public class ItemDrop : MonoBehaviour
         public Sprite[] m_icons = new Sprite[0];
         public PieceTable m_buildPieces;
         public bool m_teleportable = true;
-        public int m_maxStackSize = 50;
     }
 }
 
