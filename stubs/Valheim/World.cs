@@ -194,7 +194,7 @@ public class Game : MonoBehaviour
     }
 }
 
-public enum GlobalKeys { NoPortals, NoMap, PlayerDamage }
+public enum GlobalKeys { NoPortals }
 
 public class ZoneSystem : MonoBehaviour
 {
