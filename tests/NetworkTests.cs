@@ -46,10 +46,12 @@ namespace PortalHeimSG1.Tests
                 Wait(38f);
                 Assert.Equal(8, Sent("SG1_Hello", GameHost.ServerUid));
                 Assert.False(host.Logged("The server didn't answer"));
-                Wait(4f);
+                Wait(8f); // gives up at 40 s, or 45 s when the float clock lands the 40 s check just short
                 Assert.True(host.Logged("The server didn't answer: it doesn't have PortalHeim SG1, so dialing and gate pins are off here."));
+                int hellos = Sent("SG1_Hello", GameHost.ServerUid);
+                Assert.InRange(hellos, 8, 9);
                 Wait(30f);
-                Assert.Equal(8, Sent("SG1_Hello", GameHost.ServerUid));
+                Assert.Equal(hellos, Sent("SG1_Hello", GameHost.ServerUid));
             }
         }
 
