@@ -57,7 +57,6 @@ namespace StandIn
             World.SetActive(false);
             ZNet net = World.AddComponent<ZNet>();
             net.m_isServer = GameMode != Mode.ClientOfVanillaServer;
-            net.m_isDedicated = GameMode == Mode.DedicatedServer;
             net.m_serverUID = GameMode == Mode.ClientOfVanillaServer ? ServerUid : LocalUid;
             World.AddComponent<ObjectDB>();
             World.AddComponent<ZNetScene>();

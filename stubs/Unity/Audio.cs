@@ -8,8 +8,8 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioType { MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {
@@ -69,7 +69,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
 
         private readonly string _uri;
         internal AudioType Type;

@@ -6,9 +6,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Used = 12 }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
+    public enum EventType { MouseUp = 1, MouseDrag = 3, KeyDown = 4, Repaint = 7, Used = 12 }
 
     public class Event
     {

@@ -26,7 +26,7 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => PressedThisFrame.Contains(key);
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {

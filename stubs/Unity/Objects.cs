@@ -12,9 +12,9 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -26,7 +26,6 @@ namespace UnityEngine
 
         public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
 
         public static bool operator ==(Object a, Object b)
         {
@@ -242,8 +241,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 

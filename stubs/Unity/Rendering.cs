@@ -8,8 +8,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat, Clamp }
 
     public sealed class Shader : Object
@@ -205,6 +205,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
+    public enum ShadowCastingMode { Off, On }
+    public enum RenderQueue { Transparent = 3000 }
 }

@@ -26,7 +26,7 @@ namespace UnityEngine.UI
 
     public class AspectRatioFitter : Behaviour
     {
-        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
+        public enum AspectMode { None, EnvelopeParent = 4 }
         public AspectMode aspectMode { get; set; }
         public float aspectRatio { get; set; } = 1f;
     }

@@ -220,8 +220,5 @@ public class Minimap : MonoBehaviour
 
 namespace Splatform
 {
-    public struct PlatformUserID
-    {
-        public string m_userID;
-    }
+    public struct PlatformUserID { }
 }

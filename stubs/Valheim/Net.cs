@@ -90,7 +90,6 @@ public class ZDO
     public int GetPrefab() => _prefab;
     public void SetPrefab(int prefab) => _prefab = prefab;
 
-    public long GetOwner() => _owner;
     public void SetOwner(long uid) => _owner = uid;
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
 
@@ -193,7 +192,6 @@ public class ZNet : MonoBehaviour
     }
 
     internal bool m_isServer;
-    internal bool m_isDedicated;
     /// <summary>The server's peer id when this game is a client.</summary>
     internal long m_serverUID;
     internal readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
@@ -202,7 +200,6 @@ public class ZNet : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_isDedicated;
     public double GetTimeSeconds() => Time.time + 1000.0;
     public List<ZNetPeer> GetPeers() => m_peers.ToList();
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
