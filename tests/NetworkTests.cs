@@ -97,7 +97,7 @@ namespace PortalHeimSG1.Tests
                 ZDOID a = Id(g[0]), b = Id(g[1]), c = Id(g[2]), c2 = Id(g[3]);
                 Wait(6f);
                 host.MovePlayer(At(0f));
-                Call("SG1_Dial", a, a);
+                DialMenu.DialFrom(g[0], GateClient.Gates.Single(i => i.Id == a));   // as the window dials: the refusal shows last
                 Call("SG1_Dial", a, new ZDOID(GameHost.LocalUid, 99999u));
                 Call("SG1_HangUp", a);
                 host.MovePlayer(At(0f, 20f));
@@ -119,7 +119,7 @@ namespace PortalHeimSG1.Tests
                 Call("SG1_Dial", a, b);
                 Assert.Equal(new[]
                 {
-                    "That is this gate.", "That gate is gone.", "This gate isn't dialed.", "You are too far from the gate.",
+                    "Dialing a...", "That is this gate.", "That gate is gone.", "This gate isn't dialed.", "You are too far from the gate.",
                     "This gate is already connected.", "That gate is busy.", "These two gates are already connected.",
                     "This gate is already connected.", "That gate is busy.", "Portals are blocked in this world.",
                     "Dialing is switched off on this server.",

@@ -97,10 +97,10 @@ namespace PortalHeimSG1
         {
             ZDOID fromId = GateRegistry.IdOf(portal);
             if (fromId == ZDOID.None) return false;
-            GateNet.RequestDial(fromId, target.Id);
-            GateClient.NoteDialed(target.Id);
             Player.m_localPlayer?.Message(MessageHud.MessageType.Center,
                 "Dialing " + DisplayName(target) + "...");
+            GateNet.RequestDial(fromId, target.Id);
+            GateClient.NoteDialed(target.Id);
             return true;
         }
 
