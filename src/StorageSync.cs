@@ -41,13 +41,13 @@ internal static class StorageSync
             if (zdo == null || seen.Contains(zdo.m_uid))
                 continue;
             if (state != GateState.Linked && state != GateState.Dialing)
-                continue;
+                { SetIfChanged(zdo, KeyBusy, 0); continue; }
 
             ZDO partner = ZDOMan.instance.GetZDO(GateServer.PartnerOf(zdo));
             if (partner == null || GateServer.StateOf(partner) != state)
-                continue;
+                { SetIfChanged(zdo, KeyBusy, 0); continue; }
             if (GateServer.PartnerOf(partner) != zdo.m_uid)
-                continue;
+                { SetIfChanged(zdo, KeyBusy, 0); continue; }
 
             seen.Add(zdo.m_uid);
             seen.Add(partner.m_uid);

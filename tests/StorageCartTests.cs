@@ -88,6 +88,15 @@ namespace PortalHeimSG1.Tests
                 host.Run(2.5f);
                 host.Press(KeyCode.E, KeyCode.LeftShift);
                 Assert.Same(a.GetComponent<Container>(), InventoryGui.instance.m_currentContainer);
+
+                // B removed while open: A, left with no partner, is no longer refused.
+                InventoryGui.instance.Hide();
+                b.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_inUse, 1);
+                host.Run(2.5f);
+                ZNetScene.instance.Destroy(b.gameObject);
+                host.Run(2.5f);
+                host.Press(KeyCode.E, KeyCode.LeftShift);
+                Assert.Same(a.GetComponent<Container>(), InventoryGui.instance.m_currentContainer);
             }
         }
 
