@@ -144,9 +144,10 @@ namespace PortalHeimSG1.Tests
             Assert.True(Water(near).enabled);
             Assert.All(Swirl(near), r => Assert.True(r.forceRenderingOff));
             Assert.True(Assert.Single(Played("idle", near)) >= opened);
-            // The far end opens for the player standing at this one (IncomingGate=Burst: thud and opening).
+            // The far end opens for the player standing at this one (IncomingGate=Burst: thud and opening, no spin).
             Assert.True(Water(far).enabled);
             Assert.Single(Played("activate", far));
+            Assert.Empty(Played("spin", far));
 
             host.MovePlayer(Away);
             host.Run(4f);
@@ -158,18 +159,23 @@ namespace PortalHeimSG1.Tests
         }
 
         [Fact]
-        public void An_incoming_gate_opens_without_a_sound_with_IncomingGate_Silent()
+        public void An_incoming_gate_opens_without_a_sound_with_IncomingGate_Silent_and_dials_aloud_with_Normal()
         {
-            using GameHost host = Start(NoWater, "Sound.IncomingGate=Silent");
-            var (near, far) = Pair(host);
-            host.Run(10f);      // 15 s on from any arrival through a portal in a run before (that gate is incoming)
-            host.MovePlayer(AtGate);
-            host.Run(4f);
-            Assert.Single(Played("idle", far));
-            Assert.Empty(Played("chevrune", far));
-            Assert.Empty(Played("activate", far));
-            Assert.Single(Played("chevrune", near));
-            Assert.Single(Played("activate", near));
+            foreach (string incoming in new[] { "Silent", "Normal" })
+            {
+                using GameHost host = Start(NoWater, "Sound.IncomingGate=" + incoming);
+                var (near, far) = Pair(host);
+                host.Run(10f);      // 15 s on from any arrival through a portal in a run before (that gate is incoming)
+                host.MovePlayer(AtGate);
+                host.Run(4f);
+                Assert.Single(Played("idle", far));
+                int aloud = incoming == "Normal" ? 1 : 0;
+                Assert.Equal(aloud * 5, Played("spin", far).Length);
+                Assert.Equal(aloud, Played("chevrune", far).Length);
+                Assert.Equal(aloud, Played("activate", far).Length);
+                Assert.Single(Played("chevrune", near));
+                Assert.Single(Played("activate", near));
+            }
         }
 
         [Fact]

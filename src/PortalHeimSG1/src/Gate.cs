@@ -407,6 +407,7 @@ namespace PortalHeimSG1
         {
             var clip = GateSounds.Get(GateSounds.Spin);
             if (clip == null || !Near) return;
+            if (IsIncoming && PortalHeimSG1Plugin.IncomingGate.Value != IncomingSounds.Normal) return;
             _spinSource.clip = clip;
             _spinSource.Play();
         }
