@@ -236,7 +236,7 @@ namespace PortalHeimSG1
             _phaseTime = 0f;
             _spinDirection = 1f;           // each locking step alternates the ring, like SG-1's
             _idleLook = null;              // the dialling takes over the chevrunes until this gate shuts down
-            SetAll(connected ? ChevruneState.Lit : ChevruneState.Dim);
+            SetAll(ChevruneState.Dim);
             StartSpinSound();
         }
 
