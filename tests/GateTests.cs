@@ -133,7 +133,7 @@ namespace PortalHeimSG1.Tests
             host.MovePlayer(AtGate);
             float moved = Time.time;
             // The dialing starts dim and each step locks its chevrunes lit: after the first, the bottom pair.
-            while (Played("spin", near).Length < 2) Engine.Frame();
+            for (int f = 0; f < 60 && Played("spin", near).Length < 2; f++) Engine.Frame();
             for (int i = 0; i < 9; i++) Assert.Equal(i == 4 || i == 5 ? "SG1ChevruneOn" : "SG1ChevruneDim", Look(near, i));
             host.Run(3.3f - (Time.time - moved));
             // Five turns, each the other way: about one turn from where it was.
