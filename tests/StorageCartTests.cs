@@ -41,10 +41,11 @@ namespace PortalHeimSG1.Tests
                 Assert.EndsWith(StorageLine, hover);
 
                 Transform lid = a.GetComponentsInChildren<Transform>(true).First(t => t.name == "LidLeft");
+                float shut = lid.Find("Lid").position.y;
                 host.Press(KeyCode.E, KeyCode.LeftShift);
                 Assert.Same(chest, InventoryGui.instance.m_currentContainer);
                 host.Run(1f);
-                Assert.NotEqual(Quaternion.identity, lid.localRotation);
+                Assert.True(lid.Find("Lid").position.y > shut + 0.1f);   // the lid lifts
                 InventoryGui.instance.Hide();
                 host.Run(1f);
                 Assert.Equal(Quaternion.identity, lid.localRotation);

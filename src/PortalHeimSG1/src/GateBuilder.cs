@@ -183,7 +183,7 @@ internal static class GateBuilder
                 var wings = AddHatch(holder, heavy ? _heavyOuterMaterial! : _outerMaterial!);
                 gateRing.LidLeft = wings[0];
                 gateRing.LidRight = wings[1];
-                gateRing.LidSign = PortalHeimSG1Plugin.HatchStyle.Value == HatchStyles.CellarDoors ? +1f : -1f;
+                gateRing.LidSign = PortalHeimSG1Plugin.HatchStyle.Value == HatchStyles.CellarDoors ? -1f : +1f;
             }
             catch (Exception e)
             {
