@@ -172,6 +172,14 @@ namespace PortalHeimSG1.Tests
                 Vector3 expected = new Vector3(10f, 2f, 0f) + Quaternion.Euler(0f, 90f, 0f) * Vector3.right * 3.6f;
                 Assert.True(Vector3.Distance(expected, bench.transform.position) < 0.01f, bench.transform.position.ToString());
                 Assert.Equal(host.Player.GetPlayerID(), bench.GetComponent<Piece>().GetCreator());
+
+                // Back to the menu and into a world again: the piece is still listed once.
+                Object.Destroy(ZNetScene.instance);
+                host.Run(0.1f);
+                new GameObject("_GameMain2").AddComponent<ZNetScene>();
+                host.Player.UpdateAvailablePiecesList();
+                Assert.Single(hammer, p => p.name == ComboPiece.PrefabName);
+                Assert.Single(host.Player.m_availablePieces, p => p.m_name == "Portal and Workbench");
             }
         }
 

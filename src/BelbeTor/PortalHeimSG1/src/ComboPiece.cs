@@ -21,6 +21,7 @@ internal static class ComboPiece
         GameObject portal = scene.GetPrefab("portal_wood");
         GameObject bench = scene.GetPrefab("piece_workbench");
         if (portal == null || bench == null || scene.GetPrefab(PrefabName) != null) return;
+        if (Prefab != null) { scene.m_prefabs.Add(Prefab); scene.m_namedPrefabs[PrefabName.GetStableHashCode()] = Prefab; return; }
 
         if (_holder == null)
         {
