@@ -108,7 +108,7 @@ namespace PortalHeimSG1
             rt.sizeDelta = new Vector2(Size, Size);
             rt.anchoredPosition = Vector2.zero;
 
-            Image water = NewImage(root.transform, "Water", null, 476.4f);
+            Image water = NewImage(root.transform, "Water", null, Size * Travel.WaterRadius);
             Image runes = NewImage(root.transform, "Runes", _runes, Size);
             NewImage(root.transform, "Frame", _frame, Size);
 

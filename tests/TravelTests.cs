@@ -76,6 +76,7 @@ namespace PortalHeimSG1.Tests
                 Assert.True(water.enabled && runes.enabled && frame.enabled);
                 Assert.NotNull(runes.sprite);
                 Assert.NotNull(frame.sprite);
+                Assert.True(((RectTransform)water.transform).sizeDelta.x < ((RectTransform)runes.transform).sizeDelta.x * PortalHeimSG1.Art.Travel.RuneIn);   // inside the frame
                 float angle = runes.transform.localRotation.eulerAngles.z;
                 Sprite ripple = water.sprite;
                 host.Run(0.2f);
