@@ -73,6 +73,7 @@ namespace PortalHeimSG1.Tests
                 Wait(10f);
                 Assert.Matches(@"^(~sg1:\S+)>2 ~sg1park:\S+>-1 \1>0 ~sg1park:\S+>-1$", Links(g));
                 Assert.NotEqual(Tag(a2), Tag(b2));
+                Assert.Contains("\"home\"", a2.GetHoverText());   // a gate set aside shows its own name
                 Assert.Equal(7, a.GetComponent<Container>().m_inventory.CountItems("$item_wood"));
                 Assert.Equal(GateState.Dialing, GateClient.Gates.Single(i => i.Id == Id(a)).State);
                 lists = Sent("SG1_Gates", 0L);

@@ -534,7 +534,7 @@ namespace PortalHeimSG1
             string use = Localization.instance.Localize("$KEY_Use");
             string head = __result.Substring(0, nl);
             string vanilla = __instance.GetText();
-            if (!string.IsNullOrEmpty(vanilla) && vanilla.StartsWith("~sg1:") &&
+            if (!string.IsNullOrEmpty(vanilla) && vanilla.StartsWith("~sg1") &&
                 !string.IsNullOrEmpty(info.Name))
                 head = head.Replace(vanilla, info.Name);
             head += info.State == GateState.Dialing
