@@ -119,6 +119,7 @@ namespace PortalHeimSG1.Tests
             Shows("10 m  -  home", "Unset home");
             Click("Sorted nearest first (click for A-Z)", "Fav");
             Assert.Equal(new[] { "Favorites", "Bravo", "All gates", "Mike", "Pair", "Zulu" }, Rows());
+            Shows("★ <color=#ffd9a0><b>Bravo</b>", "The star marks your favorites.");
             Key(KeyCode.Escape);
             Use(here);
             Key(KeyCode.Return);
@@ -134,6 +135,11 @@ namespace PortalHeimSG1.Tests
             Click("25 m away");
             Assert.Equal("Dialing Pair...", Said());
             Assert.Equal(Zdo(far).m_uid, Zdo(here).GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
+            // Dialed by its other end, the pair is still listed under recent.
+            Use(here);
+            Click("Hang up");
+            Use(here);
+            Assert.Equal(new[] { "Favorites", "Bravo", "Recently dialed", "Pair", "Zulu", "All gates", "Mike" }, Rows());
         }
 
         [Fact]

@@ -329,7 +329,7 @@ namespace PortalHeimSG1
             }
             GUILayout.Label(shown.Count == 0
                 ? "No other gates to dial yet. Visit a gate and it will appear here."
-                : "Pick a gate and press Dial (or Enter). The star marks your home gate.",
+                : "Pick a gate and press Dial (or Enter). The star marks your favorites.",
                 _small);
 
             if (GUILayout.Button(byDistance ? "Sorted nearest first (click for A-Z)" : "Sorted A-Z (click for nearest first)", GUILayout.Height(24f * scale)))
@@ -406,6 +406,7 @@ namespace PortalHeimSG1
                             TeleportWorld where = _source;
                             Close();
                             DialFrom(where, end);
+                            if (end.Id != gate.Id) GateClient.NoteDialed(gate.Id);   // the pair is listed by this end
                             return;
                         }
                     }
