@@ -5,7 +5,6 @@ namespace PortalHeimSG1;
 
 internal static class Diagnostics
 {
-    private const string ModVersion = "0.11.0";
     public static int Attached;
     public static int Failures;
     public static string LastError;
@@ -32,7 +31,7 @@ internal static class Diagnostics
             : WaterSurface.Ready ? "water ready" : "water loading";
         string travel = PortalHeimSG1Plugin.Travel.Value == TravelMode.Tunnel
             ? ", tunnel " + TunnelSurface.Status : "";
-        string summary = $"PortalHeim SG1 {ModVersion}: {gates} of {total} portals are gates, {tunnel}, {GateSounds.Summary}{travel}";
+        string summary = $"{PortalHeimSG1Plugin.Name} {PortalHeimSG1Plugin.Version}: {gates} of {total} portals are gates, {tunnel}, {GateSounds.Summary}{travel}";
         if (Failures > 0) summary += " | ERROR: " + LastError;
         else if (total > 0 && gates == 0 && PortalHeimSG1Plugin.Reskin.Value)
             summary += " | no gates attached, see BepInEx log";

@@ -310,8 +310,6 @@ namespace PortalHeimSG1
         private const string RenameRpc = "SG1_Rename";
         private const string StyleRpc = "SG1_Style";
 
-        private const string ModVersion = "0.11.0";
-
         private static ZRoutedRpc _registeredOn;
 
         /// <summary>Register once ZRoutedRpc exists. Safe to call again later.</summary>
@@ -338,7 +336,7 @@ namespace PortalHeimSG1
         {
             if (ZRoutedRpc.instance == null) return;
             if (GateClient.HelloSentAt < 0f) GateClient.HelloSentAt = Time.time;
-            ZRoutedRpc.instance.InvokeRoutedRPC(Hello, ModVersion);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Hello, PortalHeimSG1Plugin.Version);
         }
 
         /// <summary>Ask the server for the current gate list (used when opening the UI).</summary>
@@ -406,7 +404,7 @@ namespace PortalHeimSG1
         private static void RpcHello(long sender, string version)
         {
             if (!GateServer.IsServer) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, HelloAck, ModVersion);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, HelloAck, PortalHeimSG1Plugin.Version);
             SendGates(sender);
         }
 
