@@ -125,9 +125,9 @@ internal static class GateBuilder
         var chevrunes = new List<ChevruneParts>();
 
         const float chevRadius = 1.56f;
-        for (var j = 0; j < 9; j++)
+        for (var j = 0; j < GateMeshes.ChevruneCount; j++)
         {
-            var angle = 90f + 360f * j / 9f;
+            var angle = 90f + 360f * j / GateMeshes.ChevruneCount;
             var cheat = new GameObject($"Chevrune{j}").transform;
             cheat.SetParent(holder, false);
             cheat.localPosition = Quaternion.Euler(0f, 0f, angle) * new Vector3(chevRadius, 0f, 0f);
@@ -309,8 +309,8 @@ internal static class GateBuilder
     {
         if (_heavyOuter != null) return;
 
-        _heavyOuter = GateMeshes.Annulus("SG1HeavyOuter", 1.42f, 1.70f, 0.16f * HeavyDepth);
-        _heavyInner = GateMeshes.Annulus("SG1HeavyInner", 1.14f, 1.42f, 0.11f * HeavyDepth);
+        _heavyOuter = GateMeshes.Annulus("SG1HeavyOuter", GateMeshes.OuterRingIn, GateMeshes.OuterRadius, GateMeshes.OuterHalfDepth * HeavyDepth);
+        _heavyInner = GateMeshes.Annulus("SG1HeavyInner", GateMeshes.InnerRingIn, GateMeshes.InnerRingOut, GateMeshes.InnerHalfDepth * HeavyDepth);
 
         var tint = new Color(0.72f, 0.78f, 0.90f, 1f);
         var outerStone = new Material(_outerMaterial);
@@ -435,8 +435,8 @@ internal static class GateBuilder
         try
         {
             step = "meshes";
-            _outerRing = GateMeshes.Annulus("SG1OuterRing", 1.42f, 1.70f, 0.16f);
-            _innerRing = GateMeshes.Annulus("SG1InnerRing", 1.14f, 1.42f, 0.11f);
+            _outerRing = GateMeshes.Annulus("SG1OuterRing", GateMeshes.OuterRingIn, GateMeshes.OuterRadius, GateMeshes.OuterHalfDepth);
+            _innerRing = GateMeshes.Annulus("SG1InnerRing", GateMeshes.InnerRingIn, GateMeshes.InnerRingOut, GateMeshes.InnerHalfDepth);
             _chevrune = GateMeshes.Chevrune();
             _runes = Array.ConvertAll<int, Mesh>(RuneAt, GateMeshes.Rune);
 
@@ -454,8 +454,8 @@ internal static class GateBuilder
 
             step = "stone textures";
             // Procedural stone textures for both rings, the inner one finer.
-            var outerTex = Textures.OuterRing(1.7f, 1.42f, 1.7f);
-            var innerTex = Textures.InnerRing(1.7f, 1.14f, 1.42f, 36);
+            var outerTex = Textures.OuterRing(GateMeshes.OuterRadius, GateMeshes.OuterRingIn, GateMeshes.OuterRadius);
+            var innerTex = Textures.InnerRing(GateMeshes.OuterRadius, GateMeshes.InnerRingIn, GateMeshes.InnerRingOut, 36);
 
             step = "stone materials";
             // The portal's own model material as template, when the shading mode wants it.

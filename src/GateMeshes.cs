@@ -31,7 +31,7 @@ namespace PortalHeimSG1
         /// </summary>
         public static Mesh Annulus(string name, float radiusIn, float radiusOut, float halfDepth)
         {
-            const float reference = 3.4f; // OuterRadius * 2
+            const float reference = OuterRadius * 2f;
             var builder = new Builder();
             for (int i = 0; i < Segments; i++)
             {

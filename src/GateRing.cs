@@ -66,7 +66,7 @@ namespace PortalHeimSG1
                 if (Time.time - PortalHeimSG1Plugin.ArrivedAt < ArrivalQuietSeconds)
                     return true;
                 Transform anchor = _portal.m_proximityRoot != null ? _portal.m_proximityRoot : _portal.transform;
-                return Vector3.Distance(Player.m_localPlayer.transform.position, anchor.position) > _portal.m_activationRange + 3f;
+                return Vector3.Distance(Player.m_localPlayer.transform.position, anchor.position) > _portal.m_activationRange + IncomingMargin;
             }
         }
         private bool _swirlHidden;
@@ -287,8 +287,8 @@ namespace PortalHeimSG1
         private void PlayOpening()
         {
             if (IsIncoming && PortalHeimSG1Plugin.IncomingGate.Value == IncomingSounds.Silent) return;
-            if (PortalHeimSG1Plugin.ChevruneThuds.Value) PlaySound("chevrune");
-            if (PortalHeimSG1Plugin.OpeningSound.Value) PlaySound("activate");
+            if (PortalHeimSG1Plugin.ChevruneThuds.Value) PlaySound(GateSounds.Chevrune);
+            if (PortalHeimSG1Plugin.OpeningSound.Value) PlaySound(GateSounds.Activate);
         }
 
         private void UpdateOpen()
@@ -300,7 +300,7 @@ namespace PortalHeimSG1
 
         private void Shutdown(bool connected)
         {
-            if (_phase != Phase.Idle) PlaySound("close");
+            if (_phase != Phase.Idle) PlaySound(GateSounds.Close);
             _spinSource.Stop();
             _phase = Phase.Idle;
             ShowIdleLook(connected, true);
@@ -379,7 +379,7 @@ namespace PortalHeimSG1
             }
             if (_water == null) return;
             bool want = _phase == Phase.Open && WaterSurface.Ready;
-            _waterProgress = Mathf.Clamp01(_waterProgress + (want ? 1f / WaterFillSeconds : -4f) * Time.deltaTime);
+            _waterProgress = Mathf.Clamp01(_waterProgress + (want ? 1f / WaterFillSeconds : -1f / WaterDrainSeconds) * Time.deltaTime);
             bool showing = _waterProgress > 0.001f;
             if (_water.enabled != showing) _water.enabled = showing;
             CountWater(showing);

@@ -356,8 +356,8 @@ namespace PortalHeimSG1
             float step = Time.unscaledDeltaTime / (loading ? FadeInSeconds : FadeOutSeconds);
             _fade = Mathf.MoveTowards(_fade, loading ? 1f : 0f, step);
 
-            Drive(_music, GateSounds.Get("travel"), PortalHeimSG1Plugin.TravelMusicVolume.Value);
-            Drive(_layer, GateSounds.Get("travelfx"), PortalHeimSG1Plugin.TravelEffectVolume.Value);
+            Drive(_music, GateSounds.Get(GateSounds.Travel), PortalHeimSG1Plugin.TravelMusicVolume.Value);
+            Drive(_layer, GateSounds.Get(GateSounds.TravelFx), PortalHeimSG1Plugin.TravelEffectVolume.Value);
         }
 
         private void Drive(AudioSource source, AudioClip clip, float volume)
@@ -385,7 +385,7 @@ namespace PortalHeimSG1
     /// </summary>
     internal static class TunnelSurface
     {
-        private const int Frames = 36;
+        private const int Frames = Art.Tunnel.Frames;
 
         private static readonly Art.Pixels[] Computed = new Art.Pixels[Frames];
         private static readonly Texture2D[] Textures = new Texture2D[Frames];

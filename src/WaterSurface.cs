@@ -29,7 +29,7 @@ namespace PortalHeimSG1
         /// <summary>The <c>index</c>'th painted frame.</summary>
         public static Texture2D FrameAt(int index) => Frames[index];
 
-        public static bool Ready => !Failed && Frames.Count == 24 && _material != null;
+        public static bool Ready => !Failed && Frames.Count == Water.Frames && _material != null;
 
         /// <summary>The shader exists and nothing has failed.</summary>
         public static bool Usable => !Failed && Material != null;
@@ -68,7 +68,7 @@ namespace PortalHeimSG1
         {
             if (Material == null) yield break;              // the water quietly is not there
             Frames.Clear();
-            for (int index = 0; index < 24; index++)
+            for (int index = 0; index < Water.Frames; index++)
             {
                 // One frame of work a yield, so the pixel buffers do not land in one slow frame.
                 yield return null;
