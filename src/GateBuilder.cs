@@ -220,7 +220,7 @@ internal static class GateBuilder
         hinge.localRotation = Quaternion.Euler(HatchClosedAngle, 0f, 0f);
 
         // The opening the lids cover, set just below them.
-        var opening = Add(hinge, "Opening", Box(1.9999999f, 0.01f, 0.84999996f), ChevruneOff!);
+        var opening = Add(hinge, "Opening", Box(2f, 0.01f, 0.85f), ChevruneOff!);
         opening.transform.localPosition = new Vector3(0f, -0.02f, 0.475f);
         opening.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 

@@ -35,7 +35,7 @@ namespace PortalHeimSG1
         private float _lid;
         public float LidSign = 1f;
         private const float LidSeconds = 0.6f;
-        private const float LidOpenAngle = DegreesPerStep;
+        private const float LidOpenAngle = 72f;
         private float _spinDirection = 1f;
         private const float SoundRange = 45f;
         private const float IncomingMargin = 3f;
@@ -352,7 +352,7 @@ namespace PortalHeimSG1
             float f = _morph[i];
             float lightIntensity = Mathf.Clamp01(1f - (f * 2.2f));
             float scale = 0f;
-            float u = Mathf.Clamp01((f - 0.35f) / SpinShareOfStep);
+            float u = Mathf.Clamp01((f - 0.35f) / (1f - 0.35f));
             if (u > 0f) { float t = u - 1f; scale = 1f + 2.70158f * t * t * t + 1.70158f * t * t; }
             ChevruneParts parts = _chevrunes[i];
             // Invisible parts are switched off outright instead of sitting at scale 0.

@@ -28,8 +28,8 @@ namespace PortalHeimSG1.Art
                 gaps[k] = new[]
                 {
                     centreX + cos * apexDistance, centreY + sin * apexDistance,
-                    centreX + cos * baseDistance + (-sin) * halfWidth, centreY + sin * baseDistance + cos * halfWidth,
-                    centreX + cos * baseDistance - (-sin) * halfWidth, centreY + sin * baseDistance - cos * halfWidth,
+                    centreX + cos * baseDistance - sin * halfWidth, centreY + sin * baseDistance + cos * halfWidth,
+                    centreX + cos * baseDistance + sin * halfWidth, centreY + sin * baseDistance - cos * halfWidth,
                 };
             }
             for (var y = 0; y < Size; y++)

@@ -43,14 +43,14 @@ namespace PortalHeimSG1.Art
                 var u = residualU + flowX;
                 var v = residualV + flowY;
                 var density = Fbm(u, v, 6, 3, 5);
-                var fine = 1.0 - Math.Abs(2.0 * Fbm(u * 1.0, v, 7, 4, 41) - 1.0);
+                var fine = 1.0 - Math.Abs(2.0 * Fbm(u, v, 7, 4, 41) - 1.0);
                 fine = Math.Pow(fine, 6.0);
                 density = Clamp01((density - 0.28) / 0.55) * 0.90 + fine * 0.55;
                 var falloff = Clamp01(1.0 - radius / 1.55);
                 double r, g, b;
                 Ramp(Clamp01(density * (0.5 + 0.55 * falloff)), out r, out g, out b);
                 // centre: white glow into the axis plus a wide faint central bloom
-                var into = Math.Exp(-(radius * radius) / 0.0025010000000000006);
+                var into = Math.Exp(-(radius * radius) / (0.05 * 0.05 + 1e-6));
                 var bloom = Math.Exp(-(radius * radius) / 0.09);
                 r += into * 255.0 + bloom * 70.0;
                 g += into * 250.0 + bloom * 55.0;
