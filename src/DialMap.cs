@@ -57,7 +57,7 @@ namespace PortalHeimSG1
             Pixels pixels = MapIcon.Draw();
             var texture = new Texture2D(pixels.Width, pixels.Height, TextureFormat.RGBA32, false);
             texture.name = "SG1MapIcon";
-            texture.SetPixelData<byte>(pixels.Rgba, 0, 0);
+            texture.SetPixelData(pixels.Rgba, 0, 0);
             texture.filterMode = FilterMode.Bilinear;
             texture.wrapMode = TextureWrapMode.Clamp;
             texture.Apply(false, false);

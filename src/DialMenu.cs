@@ -115,7 +115,7 @@ namespace PortalHeimSG1
             foreach (GateInfo gate in GateClient.Gates)
             {
                 if (GateClient.Key(gate.Id) != _selected || !GateClient.Dialable(gate.State)) continue;
-                if (PartnerOf(gate, out GateInfo partner))
+                if (PartnerOf(gate, out _))
                 {
                     _choosing = _selected;
                     return true;
@@ -430,9 +430,8 @@ namespace PortalHeimSG1
                     }
                     if (GUILayout.Button("Style...", GUILayout.Height(28f * scale)))
                     {
-                        GateInfo target = gate;
                         Close();
-                        StyleWindow.Open(target);
+                        StyleWindow.Open(gate);
                         return;
                     }
                     GUI.enabled = true;

@@ -313,14 +313,8 @@ internal static class GateBuilder
         _heavyInner = GateMeshes.Annulus("SG1HeavyInner", GateMeshes.InnerRingIn, GateMeshes.InnerRingOut, GateMeshes.InnerHalfDepth * HeavyDepth);
 
         var tint = new Color(0.72f, 0.78f, 0.90f, 1f);
-        var outerStone = new Material(_outerMaterial);
-        outerStone.name = "SG1HeavyOuterStone";
-        outerStone.color = tint;
-        _heavyOuterMaterial = outerStone;
-        var innerStone = new Material(_innerMaterial);
-        innerStone.name = "SG1HeavyInnerStone";
-        innerStone.color = tint;
-        _heavyInnerMaterial = innerStone;
+        _heavyOuterMaterial = new Material(_outerMaterial) { name = "SG1HeavyOuterStone", color = tint };
+        _heavyInnerMaterial = new Material(_innerMaterial) { name = "SG1HeavyInnerStone", color = tint };
 
         foreach (var o in new Object[] { _heavyOuter, _heavyInner, _heavyOuterMaterial, _heavyInnerMaterial })
         {
@@ -487,8 +481,7 @@ internal static class GateBuilder
             }
 
             _built = true;
-            var logger = PortalHeimSG1Plugin.Log;
-            logger.LogInfo($"Gate art built. Stone shader '{_outerMaterial.shader.name}', chevrune shader '{flat.name}', " +
+            PortalHeimSG1Plugin.Log.LogInfo($"Gate art built. Stone shader '{_outerMaterial.shader.name}', chevrune shader '{flat.name}', " +
                 "shading mode " + PortalHeimSG1Plugin.Shading.Value + ".");
         }
         catch (Exception e)
@@ -534,7 +527,7 @@ internal static class GateBuilder
     ///     otherwise a Standard material. Either way our built texture is the main
     ///     texture, with low gloss and no metal.
     /// </summary>
-    private static Material StoneMaterial(Material? template, Art.Pixels canvas, string name)
+    private static Material StoneMaterial(Material? template, Pixels canvas, string name)
     {
         var texture = new Texture2D(canvas.Width, canvas.Height, TextureFormat.RGBA32, mipChain: true);
         texture.name = name + "Tex";

@@ -344,7 +344,7 @@ namespace PortalHeimSG1
 
     internal class ChevruneParts
     {
-        public UnityEngine.MeshRenderer Arrow;
-        public UnityEngine.MeshRenderer Rune;
+        public MeshRenderer Arrow;
+        public MeshRenderer Rune;
     }
 }

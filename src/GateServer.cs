@@ -134,12 +134,11 @@ internal static class GateServer
             if (HasStoredName(zdo) && !IsInDial(zdo.m_uid))
                 orphans.Add(zdo);
 
-        int before = orphans.Count;
         RestoreAll(orphans);
 
-        if (before > 0)
+        if (orphans.Count > 0)
         {
-            PortalHeimSG1Plugin.Log.LogInfo($"Put the names back on {before} gate(s) left mid-dial.");
+            PortalHeimSG1Plugin.Log.LogInfo($"Put the names back on {orphans.Count} gate(s) left mid-dial.");
             Game.instance.ConnectPortals();
         }
     }

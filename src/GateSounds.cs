@@ -38,7 +38,7 @@ namespace PortalHeimSG1
         {
             get
             {
-                var missing = System.Array.FindAll(Expected, n => !Clips.ContainsKey(n));
+                var missing = Array.FindAll(Expected, n => !Clips.ContainsKey(n));
                 return missing.Length == 0
                     ? string.Format("{0}/{0} sounds", Expected.Length)
                     : string.Format("{0}/{1} sounds (missing: {2})", Expected.Length - missing.Length, Expected.Length, string.Join(", ", missing));
@@ -81,7 +81,7 @@ namespace PortalHeimSG1
             catch (Exception e) { PortalHeimSG1Plugin.Log.LogWarning("Couldn't prepare the sounds folder: " + e.Message); }
             if (ready) yield return Safely(LoadFolder(folder), "your sounds");
 
-            PortalHeimSG1Plugin.Log.LogInfo(string.Format("{0} gate sound(s) ready ({1}).", Clips.Count, string.Join(", ", new List<string>(Clips.Keys).ToArray())));
+            PortalHeimSG1Plugin.Log.LogInfo(string.Format("{0} gate sound(s) ready ({1}).", Clips.Count, string.Join(", ", Clips.Keys)));
         }
 
         // Runs a routine step by step, so a failure while loading is recorded and logged instead of escaping.

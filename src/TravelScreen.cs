@@ -203,7 +203,7 @@ namespace PortalHeimSG1
     /// </summary>
     internal class TravelAnimator : MonoBehaviour
     {
-        private UnityEngine.UI.Image _water;
+        private Image _water;
         private RectTransform _runes;
         private List<Graphic> _vanilla;
 
@@ -385,9 +385,9 @@ namespace PortalHeimSG1
     /// </summary>
     internal static class TunnelSurface
     {
-        private const int Frames = Art.Tunnel.Frames;
+        private const int Frames = Tunnel.Frames;
 
-        private static readonly Art.Pixels[] Computed = new Art.Pixels[Frames];
+        private static readonly Pixels[] Computed = new Pixels[Frames];
         private static readonly Texture2D[] Textures = new Texture2D[Frames];
         private static int _finished;
         private static int _uploaded;
@@ -410,7 +410,7 @@ namespace PortalHeimSG1
                 {
                     for (int i = 0; i < Frames; i++)
                     {
-                        Computed[i] = Art.Tunnel.Frame(i);
+                        Computed[i] = Tunnel.Frame(i);
                         System.Threading.Interlocked.Increment(ref _finished);
                     }
                 }
@@ -424,7 +424,7 @@ namespace PortalHeimSG1
             if (!_started || Failed) return;
             if (_uploaded >= Frames || _uploaded >= System.Threading.Volatile.Read(ref _finished)) return;
 
-            Art.Pixels frame = Computed[_uploaded];
+            Pixels frame = Computed[_uploaded];
             Texture2D tex = new Texture2D(frame.Width, frame.Height, TextureFormat.RGBA32, false)
                 { name = string.Format("SG1Tunnel{0}", _uploaded) };
             tex.SetPixelData(frame.Rgba, 0);

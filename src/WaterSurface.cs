@@ -52,9 +52,8 @@ namespace PortalHeimSG1
                     Failed = true;
                     return null;
                 }
-                var material = new Material(shader) { name = "SG1Water", renderQueue = (int)RenderQueue.Transparent };
-                _material = material;
-                material.hideFlags |= HideFlags.DontUnloadUnusedAsset;
+                _material = new Material(shader) { name = "SG1Water", renderQueue = (int)RenderQueue.Transparent };
+                _material.hideFlags |= HideFlags.DontUnloadUnusedAsset;
                 PortalHeimSG1Plugin.Log.LogInfo($"Water shader: {shader.name}");
                 return _material;
             }

@@ -114,7 +114,7 @@ namespace PortalHeimSG1.Art
             var h = unchecked(x * 374761393 + y * 668265263 + seed * 2147483647);
             h = unchecked((h ^ (int)((uint)h >> 13)) * 1274126177);
             h = unchecked(h ^ (int)((uint)h >> 16));
-            return (uint)(h & 0x00FFFFFF) / (double)0x01000000;
+            return (h & 0x00FFFFFF) / (double)0x01000000;
         }
 
         private static double Clamp01(double v) => v < 0.0 ? 0.0 : (v > 1.0 ? 1.0 : v);
