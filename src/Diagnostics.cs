@@ -26,12 +26,12 @@ internal static class Diagnostics
     {
         int total = Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None).Length;
         int gates = Object.FindObjectsByType<GateRing>(FindObjectsSortMode.None).Length;
-        string tunnel = PortalHeimSG1Plugin.Interior.Value != InteriorMode.Water ? "water off"
+        string water = PortalHeimSG1Plugin.Interior.Value != InteriorMode.Water ? "water off"
             : WaterSurface.Failed ? "water FAILED"
             : WaterSurface.Ready ? "water ready" : "water loading";
         string travel = PortalHeimSG1Plugin.Travel.Value == TravelMode.Tunnel
             ? ", tunnel " + TunnelSurface.Status : "";
-        string summary = $"{PortalHeimSG1Plugin.Name} {PortalHeimSG1Plugin.Version}: {gates} of {total} portals are gates, {tunnel}, {GateSounds.Summary}{travel}";
+        string summary = $"{PortalHeimSG1Plugin.Name} {PortalHeimSG1Plugin.Version}: {gates} of {total} portals are gates, {water}, {GateSounds.Summary}{travel}";
         if (Failures > 0) summary += " | ERROR: " + LastError;
         else if (total > 0 && gates == 0 && PortalHeimSG1Plugin.Reskin.Value)
             summary += " | no gates attached, see BepInEx log";

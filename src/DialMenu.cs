@@ -4,14 +4,6 @@ using UnityEngine;
 
 namespace PortalHeimSG1
 {
-    /// <summary>
-    /// The dial-out window. Opened from a gate's Use prompt it shows every gate
-    /// the server knows about except this one: favorites first, then recently
-    /// dialed, then the rest in A-Z or nearest-first order. The selection starts
-    /// on the home gate the first time. Picking Dial sends the request and closes
-    /// the window. Esc or walking away closes it, and closing restores the cursor
-    /// state the game had before.
-    ///</summary>
     [HarmonyLib.HarmonyPatch(typeof(Player), "TakeInput")]
     static class TakeInputPatch
     {
@@ -41,6 +33,14 @@ namespace PortalHeimSG1
         }
     }
 
+    /// <summary>
+    /// The dial-out window. Opened from a gate's Use prompt it shows every gate
+    /// the server knows about except this one: favorites first, then recently
+    /// dialed, then the rest in A-Z or nearest-first order. The selection starts
+    /// on the home gate the first time. Picking Dial sends the request and closes
+    /// the window. Esc or walking away closes it, and closing restores the cursor
+    /// state the game had before.
+    ///</summary>
     static class DialMenu
     {
         const int WindowId = 1473;
@@ -274,12 +274,12 @@ namespace PortalHeimSG1
         static void DrawList(ZDOID here, GateInfo self, float scale)
         {
             List<GateInfo> shown = new List<GateInfo>();
-            int hiddenByServerOrJournal = 0;
+            int unvisited = 0;
             foreach (GateInfo gate in GateClient.Gates)
             {
                 if (gate.Id == here) continue;
                 if (self.State == GateState.Linked && gate.Id == self.Partner) continue;
-                if (!GateClient.IsVisible(gate.Id)) { hiddenByServerOrJournal++; continue; }
+                if (!GateClient.IsVisible(gate.Id)) { unvisited++; continue; }
                 // a visible pair is listed once, by the end with the lower key
                 if (gate.State == GateState.Linked && gate.Partner != ZDOID.None &&
                     gate.Partner != here && GateClient.IsVisible(gate.Partner) &&
@@ -440,8 +440,8 @@ namespace PortalHeimSG1
                 GUILayout.Space(2f * scale);
             }
             GUILayout.EndScrollView();
-            if (hiddenByServerOrJournal > 0 && PortalHeimSG1Plugin.OnlyVisited.Value)
-                GUILayout.Label(hiddenByServerOrJournal + (hiddenByServerOrJournal == 1 ? " gate" : " gates") + " you haven't visited yet.", _small);
+            if (unvisited > 0 && PortalHeimSG1Plugin.OnlyVisited.Value)
+                GUILayout.Label(unvisited + (unvisited == 1 ? " gate" : " gates") + " you haven't visited yet.", _small);
         }
 
         static void DrawRenameRow(GateInfo gate)

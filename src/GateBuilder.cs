@@ -128,18 +128,18 @@ internal static class GateBuilder
         for (var j = 0; j < GateMeshes.ChevruneCount; j++)
         {
             var angle = 90f + 360f * j / GateMeshes.ChevruneCount;
-            var cheat = new GameObject($"Chevrune{j}").transform;
-            cheat.SetParent(holder, false);
-            cheat.localPosition = Quaternion.Euler(0f, 0f, angle) * new Vector3(chevRadius, 0f, 0f);
-            cheat.localRotation = Quaternion.Euler(0f, 0f, angle);
+            var slot = new GameObject($"Chevrune{j}").transform;
+            slot.SetParent(holder, false);
+            slot.localPosition = Quaternion.Euler(0f, 0f, angle) * new Vector3(chevRadius, 0f, 0f);
+            slot.localRotation = Quaternion.Euler(0f, 0f, angle);
 
             if (heavy)
             {
-                cheat.localScale = new Vector3(HeavyRuneScale, HeavyRuneScale, 2.1f);
+                slot.localScale = new Vector3(HeavyRuneScale, HeavyRuneScale, 2.1f);
             }
 
-            var arrow = Add(cheat, "Arrow", _chevrune!, ChevruneOff!).GetComponent<MeshRenderer>();
-            var rune = Add(cheat, "Rune", _runes![j], ChevruneOff!).GetComponent<MeshRenderer>();
+            var arrow = Add(slot, "Arrow", _chevrune!, ChevruneOff!).GetComponent<MeshRenderer>();
+            var rune = Add(slot, "Rune", _runes![j], ChevruneOff!).GetComponent<MeshRenderer>();
             foreach (var r in new[] { arrow, rune })
             {
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -224,7 +224,7 @@ internal static class GateBuilder
         opening.transform.localPosition = new Vector3(0f, -0.02f, 0.475f);
         opening.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
-        var swing = PortalHeimSG1Plugin.HatchStyle.Value == HatchStyles.GullWing;
+        var gullWing = PortalHeimSG1Plugin.HatchStyle.Value == HatchStyles.GullWing;
         const float halfWidth = 1.05f;   // doorway 2 m wide: each wing half that, give or take
         var wings = new Transform[2];
         for (var side = 0; side < 2; side++)
@@ -232,12 +232,12 @@ internal static class GateBuilder
             var s = side == 0 ? -1f : 1f;
             var wing = new GameObject(side == 0 ? "LidLeft" : "LidRight").transform;
             wing.SetParent(hinge, false);
-            // A gull wing's halves share one centre hinge, a concertina's
+            // A gull wing's halves share one centre hinge, the cellar doors'
             // hinges stand at each side edge of the doorway.
-            wing.localPosition = new Vector3(swing ? 0f : s * halfWidth, 0f, 0f);
+            wing.localPosition = new Vector3(gullWing ? 0f : s * halfWidth, 0f, 0f);
             // The lid sits just above the opening.
             var lid = Add(wing, "Lid", Box(halfWidth - 0.012f, 0.07f, 0.95f), stone);
-            lid.transform.localPosition = new Vector3(swing ? s * halfWidth / 2f : -s * halfWidth / 2f, 0.01f, 0.475f);
+            lid.transform.localPosition = new Vector3(gullWing ? s * halfWidth / 2f : -s * halfWidth / 2f, 0.01f, 0.475f);
             lid.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             wings[side] = wing;
         }

@@ -278,11 +278,11 @@ namespace PortalHeimSG1
         /// <summary>
         /// One flat cap piece of the outline at depth z, given as four corners in order.
         /// </summary>
-        private static void Cap(Builder b, Vector3 normal, float z, Vector2 a, Vector2 bb, Vector2 c, Vector2 d)
+        private static void Cap(Builder builder, Vector3 normal, float z, Vector2 a, Vector2 b, Vector2 c, Vector2 d)
         {
             // Builder.Quad needs four corners in order. (a,b,c) and (a,c,d) share the diagonal a-c.
-            b.Quad(
-                new Vector3(a.x, a.y, z), new Vector3(bb.x, bb.y, z),
+            builder.Quad(
+                new Vector3(a.x, a.y, z), new Vector3(b.x, b.y, z),
                 new Vector3(c.x, c.y, z), new Vector3(d.x, d.y, z), normal,
                 Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
         }

@@ -350,17 +350,17 @@ namespace PortalHeimSG1
         private void ApplyMorph(int i)
         {
             float f = _morph[i];
-            float lightIntensity = Mathf.Clamp01(1f - (f * 2.2f));
+            float arrowScale = Mathf.Clamp01(1f - (f * 2.2f));
             float scale = 0f;
             float u = Mathf.Clamp01((f - 0.35f) / (1f - 0.35f));
             if (u > 0f) { float t = u - 1f; scale = 1f + 2.70158f * t * t * t + 1.70158f * t * t; }
             ChevruneParts parts = _chevrunes[i];
             // Invisible parts are switched off outright instead of sitting at scale 0.
-            bool arrowShown = lightIntensity > 0.001f;
+            bool arrowShown = arrowScale > 0.001f;
             bool runeShown = scale > 0.001f;
             if (parts.Arrow.enabled != arrowShown) parts.Arrow.enabled = arrowShown;
             if (parts.Rune.enabled != runeShown) parts.Rune.enabled = runeShown;
-            if (arrowShown) parts.Arrow.transform.localScale = Vector3.one * lightIntensity;
+            if (arrowShown) parts.Arrow.transform.localScale = Vector3.one * arrowScale;
             if (runeShown) parts.Rune.transform.localScale = Vector3.one * scale;
         }
 
@@ -370,12 +370,12 @@ namespace PortalHeimSG1
         // and drains away once it shuts.
         private void UpdateWater()
         {
-            bool onlyIfVertical = PortalHeimSG1Plugin.Interior.Value == InteriorMode.Water && WaterSurface.Usable;
-            if (onlyIfVertical != _swirlHidden)
+            bool hideSwirl = PortalHeimSG1Plugin.Interior.Value == InteriorMode.Water && WaterSurface.Usable;
+            if (hideSwirl != _swirlHidden)
             {
-                _swirlHidden = onlyIfVertical;
+                _swirlHidden = hideSwirl;
                 foreach (ParticleSystemRenderer swirl in _swirl)
-                    if (swirl != null) swirl.forceRenderingOff = onlyIfVertical;
+                    if (swirl != null) swirl.forceRenderingOff = hideSwirl;
             }
             if (_water == null) return;
             bool want = _phase == Phase.Open && WaterSurface.Ready;

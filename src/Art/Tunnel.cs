@@ -36,12 +36,12 @@ namespace PortalHeimSG1.Art
                 var swirl = Math.Atan2(y, x);
                 var depth = 0.42 / (radius + 0.1);
                 // the noise is tiled, so the phase running 0..1 loops the frames
-                var residualU = swirl / (2.0 * Math.PI) + 0.07 * depth;
-                var residualV = depth + phase;
-                var flowX = (Noise(residualU, residualV, 4, 3, 91) - 0.5) * 0.22;
-                var flowY = (Noise(residualU, residualV, 4, 3, 17) - 0.5) * 0.30;
-                var u = residualU + flowX;
-                var v = residualV + flowY;
+                var tunnelU = swirl / (2.0 * Math.PI) + 0.07 * depth;
+                var tunnelV = depth + phase;
+                var flowX = (Noise(tunnelU, tunnelV, 4, 3, 91) - 0.5) * 0.22;
+                var flowY = (Noise(tunnelU, tunnelV, 4, 3, 17) - 0.5) * 0.30;
+                var u = tunnelU + flowX;
+                var v = tunnelV + flowY;
                 var density = Fbm(u, v, 6, 3, 5);
                 var fine = 1.0 - Math.Abs(2.0 * Fbm(u, v, 7, 4, 41) - 1.0);
                 fine = Math.Pow(fine, 6.0);
@@ -50,11 +50,11 @@ namespace PortalHeimSG1.Art
                 double r, g, b;
                 Ramp(Clamp01(density * (0.5 + 0.55 * falloff)), out r, out g, out b);
                 // centre: white glow into the axis plus a wide faint central bloom
-                var into = Math.Exp(-(radius * radius) / (0.05 * 0.05 + 1e-6));
+                var glow = Math.Exp(-(radius * radius) / (0.05 * 0.05 + 1e-6));
                 var bloom = Math.Exp(-(radius * radius) / 0.09);
-                r += into * 255.0 + bloom * 70.0;
-                g += into * 250.0 + bloom * 55.0;
-                b += into * 235.0 + bloom * 35.0;
+                r += glow * 255.0 + bloom * 70.0;
+                g += glow * 250.0 + bloom * 55.0;
+                b += glow * 235.0 + bloom * 35.0;
                 var dim = 1.0 - 0.45 * SmoothStep(0.9, 2.0, radius);
                 var index = (py * Width + px) * 4;
                 canvas.Rgba[index] = ToByte(r * dim);
@@ -96,15 +96,15 @@ namespace PortalHeimSG1.Art
         private static double Noise(double u, double v, int lu, int lv, int seed)
         {
             u -= Math.Floor(u); v -= Math.Floor(v);
-            var q = u * lu; var a = v * lv;
-            var qi = (int)Math.Floor(q); var qj = (int)Math.Floor(a);
-            var tx = q - qi; var ty = a - qj;
+            var x = u * lu; var y = v * lv;
+            var xi = (int)Math.Floor(x); var yi = (int)Math.Floor(y);
+            var tx = x - xi; var ty = y - yi;
             tx = tx * tx * (3.0 - 2.0 * tx);
             ty = ty * ty * (3.0 - 2.0 * ty);
-            var qi2 = (qi + 1) % lu; var qj2 = (qj + 1) % lv;
-            qi %= lu; qj %= lv;
-            var h00 = Hash(qi, qj, seed); var h10 = Hash(qi2, qj, seed);
-            var h01 = Hash(qi, qj2, seed); var h11 = Hash(qi2, qj2, seed);
+            var xi2 = (xi + 1) % lu; var yi2 = (yi + 1) % lv;
+            xi %= lu; yi %= lv;
+            var h00 = Hash(xi, yi, seed); var h10 = Hash(xi2, yi, seed);
+            var h01 = Hash(xi, yi2, seed); var h11 = Hash(xi2, yi2, seed);
             return h00 + (h10 - h00) * tx + (h01 - h00) * ty + (h00 - h10 - h01 + h11) * tx * ty;
         }
 
