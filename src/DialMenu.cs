@@ -323,9 +323,9 @@ namespace PortalHeimSG1
 
             if (self.State == GateState.Linked)
             {
-                string atName = "another gate";
-                foreach (GateInfo g in GateClient.Gates) if (g.Id == self.Partner) atName = DisplayName(g);
-                GUILayout.Label("Paired with " + atName + ". Dialing another gate sets that pair aside until the dial closes.", _small);
+                string partnerName = "another gate";
+                foreach (GateInfo g in GateClient.Gates) if (g.Id == self.Partner) partnerName = DisplayName(g);
+                GUILayout.Label("Paired with " + partnerName + ". Dialing another gate sets that pair aside until the dial closes.", _small);
             }
             GUILayout.Label(shown.Count == 0
                 ? "No other gates to dial yet. Visit a gate and it will appear here."

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace PortalHeimSG1
 {
-    /// <summary>Glyph sets for the editor: letters map onto the ring's real runes.</summary>
+    /// <summary>A gate's style, kept on its ZDO: the chevrune colour, a word whose letters map onto the ring's real runes, and an icon from the game's items.</summary>
     internal static class GateStyle
     {
         public static readonly int KeyColor = StringExtensionMethods.GetStableHashCode("sg1_color");
