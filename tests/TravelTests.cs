@@ -77,6 +77,8 @@ namespace PortalHeimSG1.Tests
                 Assert.NotNull(runes.sprite);
                 Assert.NotNull(frame.sprite);
                 Assert.True(((RectTransform)water.transform).sizeDelta.x < ((RectTransform)runes.transform).sizeDelta.x * PortalHeimSG1.Art.Travel.RuneIn);   // inside the frame
+                byte[] ring = PortalHeimSG1.Art.Travel.RuneRing().Rgba;   // the runes' light shadow stays light over the stone
+                Assert.DoesNotContain(Enumerable.Range(0, ring.Length / 4), i => ring[i * 4] == 190 && ring[i * 4 + 1] == 184 && ring[i * 4 + 2] == 170);
                 float angle = runes.transform.localRotation.eulerAngles.z;
                 Sprite ripple = water.sprite;
                 host.Run(0.2f);

@@ -62,7 +62,7 @@ namespace PortalHeimSG1.Art
                 var t = lengthSquared <= 0.0f ? 0.0f : Math.Max(0.0f, Math.Min(1.0f, (px * ax + py * ay) / lengthSquared));
                 var dx = px - ax * t; var dy = py - ay * t;
                 var distance = (float)Math.Sqrt(dx * dx + dy * dy);
-                Blend(x, y, r, g, b, (half + 0.5f - distance) * strength);
+                Blend(x, y, r, g, b, Math.Min(1.0f, half + 0.5f - distance) * strength);
             }
         }
 
