@@ -407,6 +407,8 @@ namespace PortalHeimSG1
                             Close();
                             DialFrom(where, end);
                             if (end.Id != gate.Id) GateClient.NoteDialed(gate.Id);   // the pair is listed by this end
+                            GUILayout.EndHorizontal();
+                            GUILayout.EndScrollView();
                             return;
                         }
                     }
@@ -432,6 +434,8 @@ namespace PortalHeimSG1
                     {
                         Close();
                         StyleWindow.Open(gate);
+                        GUILayout.EndHorizontal();
+                        GUILayout.EndScrollView();
                         return;
                     }
                     GUI.enabled = true;
